@@ -9,7 +9,7 @@ namespace HttpServer
 {
     public class RequestEventArgs : EventArgs
     {
-        public RequestEventArgs(HttpRequest request)
+        internal RequestEventArgs(HttpRequest request)
         {
             Request = request;
         }
@@ -19,7 +19,7 @@ namespace HttpServer
 
     public class HttpRequest
     {
-        public HttpRequest(Uri uri)
+        internal HttpRequest(Uri uri)
         {
             Uri = uri;
             QueryString = new HttpInput(uri.Query);
@@ -41,7 +41,7 @@ namespace HttpServer
     {
         Dictionary<string, string> _values = new Dictionary<string, string>();
 
-        public HttpInput(string query)
+        internal HttpInput(string query)
         {
             foreach (string pair in query.TrimStart('?').Split(new char[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
             {
@@ -68,7 +68,7 @@ namespace HttpServer
 
     public class HttpInputItem
     {
-        public HttpInputItem(string value)
+        internal HttpInputItem(string value)
         {
             Value = value;
         }

@@ -18,6 +18,7 @@ namespace Talnoren.ZeroConfService
         static object _discoverySync = new object();
 
         object _sync = new object();
+        string _type;
         ServiceProfile _profile;
         DomainName _fullName;
         DomainName _target;
@@ -26,7 +27,7 @@ namespace Talnoren.ZeroConfService
 
         public NetService(string type, string name, int port)
         {
-            Type = type;
+            _type = type;
             Name = name;
             Port = port;
             TXTRecordData = new Dictionary<string, string>();
@@ -45,7 +46,6 @@ namespace Talnoren.ZeroConfService
         /// </summary>
         public event EventHandler DidResolveService;
 
-        public string Type { get; private set; }
         public string Name { get; private set; }
         public int Port { get; private set; }
         public string HostName { get; private set; }
@@ -74,7 +74,7 @@ namespace Talnoren.ZeroConfService
 
         public void Publish()
         {
-            ServiceProfile profile = new ServiceProfile(Name, Type, (ushort)Port);
+            ServiceProfile profile = new ServiceProfile(Name, _type, (ushort)Port);
             foreach (KeyValuePair<string, string> item in TXTRecordData)
                 profile.AddProperty(item.Key, item.Value);
             Discovery.Advertise(profile);
