@@ -34,15 +34,12 @@ namespace HttpServer
             string requestLine = reader.ReadLine();
             if (string.IsNullOrEmpty(requestLine))
                 return null;
-            string host = "localhost";
-            string header;
-            while (!string.IsNullOrEmpty(header = reader.ReadLine()))
+            while (!string.IsNullOrEmpty(reader.ReadLine()))
             {
-                if (header.StartsWith("Host:", StringComparison.OrdinalIgnoreCase))
-                    host = header.Substring(5).Trim();
             }
+            // Only the path and query are read, so the host part is a placeholder.
             string[] parts = requestLine.Split(' ');
-            return new HttpRequest(new Uri("http://" + host + parts[1]));
+            return new HttpRequest(new Uri("http://localhost" + parts[1]));
         }
 
         public void Respond(string httpVersion, HttpStatusCode statusCode, string reason, string body)
