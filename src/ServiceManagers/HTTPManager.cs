@@ -63,10 +63,10 @@ namespace Talnoren.WinDACPUtility.ServiceManagers
                 {
                     // Stop runs on a separate thread that is given one second before being
                     // aborted, so a hung Stop can't block the caller indefinitely.
-                    System.Threading.Thread g = new Thread(DoStopHTTPListener);
-                    g.Start();
+                    Thread stopThread = new Thread(DoStopHTTPListener);
+                    stopThread.Start();
                     Thread.Sleep(1000);
-                    g.Abort();
+                    stopThread.Abort();
                 }
                 catch { }
             }
@@ -92,8 +92,8 @@ namespace Talnoren.WinDACPUtility.ServiceManagers
             // gets the 404 below.
             if (e.Request.Uri.LocalPath == "/pairingcomplete")
             {
-                string PIN = e.Request.QueryString["pairingcode"].Value;
-                if (PIN == Common.PairingCodeString)
+                string pairingCode = e.Request.QueryString["pairingcode"].Value;
+                if (pairingCode == Common.PairingCodeString)
                 {
                     ctx.Respond("HTTP/1.1", HttpStatusCode.OK, "OK", "OK");
                     ctx.Close();
