@@ -26,7 +26,7 @@ namespace Talnoren.WinDACPUtility
             // "HttpServer.dll".
             string dllName = args.Name.Split(new char[]{','})[0] + ".dll";
 
-            string resourceName = parent.GetManifestResourceNames().FirstOrDefault<string>((string s) => { return (s.EndsWith(dllName)); });
+            string resourceName = parent.GetManifestResourceNames().FirstOrDefault(s => s.EndsWith(dllName));
 
             // Returning null lets the runtime report the normal load failure.
             if (string.IsNullOrEmpty(resourceName))
