@@ -1,16 +1,13 @@
-using Talnoren.ZeroConfService;
-using System.Windows;
-
 namespace Talnoren.WinDACPUtility.ServiceManagers
 {
-        /// <summary>
-        /// Stages reported to the window; the two error stages end the app.
-        /// </summary>
-        public enum PairingUpdateType
-        {
-            SearchingForLibrary,
-            PairingComplete,
-            BonjourError,
-            BonjourServiceNotFound,
-        }
+    /// <summary>
+    /// Stages reported to the window; the two error stages end the app.
+    /// </summary>
+    public enum PairingUpdateType
+    {
+        SearchingForLibrary,
+        PairingComplete,
+        BonjourError,
+        BonjourServiceNotFound,
+    }
 }
