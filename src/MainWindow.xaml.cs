@@ -28,12 +28,10 @@ namespace Talnoren.WinDACPUtility
             _finishPage.IPHostButton.Click += IPHostButton_Click;
             _finishPage.ManualPairingButton.Click += ManualPairingButton_Click;
 
-            string pinString;
-            string pinStringSpaced;
             // Pads to four digits so the indexing below can't go out of range, e.g. 42 gives
             // "0042" and "0 0 4 2".
-            pinString = Common.PIN.ToString("0000");
-            pinStringSpaced = string.Format("{0} {1} {2} {3}", pinString[0], pinString[1], pinString[2], pinString[3]);
+            string pinString = Common.PIN.ToString("0000");
+            string pinStringSpaced = string.Format("{0} {1} {2} {3}", pinString[0], pinString[1], pinString[2], pinString[3]);
             _mainPage.lblPIN.Content = pinStringSpaced;
             _finishPage.PINTextBlock.Text = pinString;
             
